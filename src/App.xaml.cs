@@ -9,6 +9,13 @@ namespace CydeTec
     {
         public static void LogDebug(string message)
         {
+            try
+            {
+                string appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CydeTec");
+                Directory.CreateDirectory(appDataFolder);
+                File.AppendAllText(Path.Combine(appDataFolder, "debug_log.txt"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}\n");
+            }
+            catch { }
         }
         protected override void OnStartup(StartupEventArgs e)
         {

@@ -844,7 +844,7 @@ namespace CydeTec.Services
             }
         }
 
-        private static string CleanHost(string? host)
+        internal static string CleanHost(string? host)
         {
             string h = (host ?? "").Trim();
             h = Regex.Replace(h, @"^[a-zA-Z][a-zA-Z0-9+.-]*://", "");
@@ -985,7 +985,7 @@ namespace CydeTec.Services
         /// ("dj1", "se:cret", true). ":x" or "secret" keep the default user and the whole string as
         /// the password.
         /// </summary>
-        private static (string user, string pass, bool explicitUser) SplitCredentials(string? raw, string defaultUser)
+        internal static (string user, string pass, bool explicitUser) SplitCredentials(string? raw, string defaultUser)
         {
             if (raw == null) raw = "";
 
