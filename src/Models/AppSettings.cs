@@ -59,6 +59,9 @@ namespace CydeTec.Models
 
         private static string SettingsFile => Path.Combine(SettingsFolder, "settings.json");
 
+        // Una sola instancia: System.Text.Json guarda en ella los metadatos del tipo
+        private static readonly JsonSerializerOptions _writeOptions = new JsonSerializerOptions { WriteIndented = true };
+
         /// <summary>
         /// A missing or unreadable file gives the defaults, so start-up never fails on settings.
         /// </summary>
@@ -78,7 +81,7 @@ namespace CydeTec.Models
         public void Save()
         {
             Directory.CreateDirectory(SettingsFolder);
-            File.WriteAllText(SettingsFile, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(SettingsFile, JsonSerializer.Serialize(this, _writeOptions));
         }
     }
 }
