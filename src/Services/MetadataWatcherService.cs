@@ -126,7 +126,7 @@ namespace CydeTec.Services
                 {
                     string mnt = "/" + (mount ?? "").Trim().TrimStart('/');
                     var (user, pass, _) = FFmpegProcessEngine.SplitCredentials(password, "source");
-                    request.RequestUri = new Uri($"{baseUrl}/admin/metadata?mount={Uri.EscapeDataString(mnt)}&mode=updinfo&song={encodedSong}");
+                    request.RequestUri = new Uri($"{baseUrl}/admin/metadata?mount={Uri.EscapeDataString(mnt)}&mode=updinfo&charset=UTF-8&song={encodedSong}");
                     request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + pass)));
                 }
                 else

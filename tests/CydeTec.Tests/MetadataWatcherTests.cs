@@ -43,7 +43,9 @@ namespace CydeTec.Tests
             Assert.StartsWith("/admin/metadata?", request.url);
             Assert.Contains("mount=%2Fstream", request.url);
             Assert.Contains("mode=updinfo", request.url);
-            Assert.Contains("song=" + Uri.EscapeDataString("Artista & Banda - Canción"), request.url);
+            var query = System.Web.HttpUtility.ParseQueryString(new Uri(new Uri(server.Url), request.url).Query, Encoding.UTF8);
+            Assert.Equal("UTF-8", query["charset"]);
+            Assert.Equal("Artista & Banda - Canción", query["song"]);
             Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("dj1:se cret")), request.auth);
             Assert.True(results.TryTake(out var result, 5000));
             Assert.Equal(("Artista & Banda - Canción", true), result);
