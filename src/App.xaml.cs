@@ -101,6 +101,8 @@ namespace CydeTec
                 }
                 catch { }
                 MessageBox.Show("Error al inicializar la interfaz gráfica:\n\n" + ex.Message, "CydeTec - Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                // Sin ventana principal nada cerraría la aplicación
+                Shutdown(1);
             }
         }
 

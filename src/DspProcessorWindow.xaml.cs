@@ -183,10 +183,12 @@ namespace CydeTec
             bool hp = ChkHighPass.IsChecked == true;
             bool agc = ChkAgc.IsChecked == true;
             bool lim = ChkLimiter.IsChecked == true;
+            // Con bypass activo las etapas siguen apagadas; las casillas se guardan para cuando se quite
+            bool live = ChkBypass.IsChecked != true;
 
-            _audioMeterService.DspHighPass = hp;
-            _audioMeterService.DspAgc = agc;
-            _audioMeterService.DspLimiter = lim;
+            _audioMeterService.DspHighPass = hp && live;
+            _audioMeterService.DspAgc = agc && live;
+            _audioMeterService.DspLimiter = lim && live;
 
             _settings.DspHighPass = hp;
             _settings.DspAgc = agc;
@@ -270,12 +272,12 @@ namespace CydeTec
                 WarmthGainDb = (float)SliderWarmth.Value,
                 MidGainDb = (float)SliderMid.Value,
                 TrebleGainDb = (float)SliderTreble.Value,
-                HighPass = ChkHighPass.IsChecked == true,
+                HighPass = ChkHighPass.IsChecked == true && ChkBypass.IsChecked != true,
                 HighPassFreq = CmbHpFreq.SelectedIndex == 1 ? 80f : 30f,
                 EqEnabled = ChkBypass.IsChecked != true,
-                AgcEnabled = ChkAgc.IsChecked == true,
+                AgcEnabled = ChkAgc.IsChecked == true && ChkBypass.IsChecked != true,
                 AgcDrive = (float)SliderAgcDrive.Value,
-                LimiterEnabled = ChkLimiter.IsChecked == true,
+                LimiterEnabled = ChkLimiter.IsChecked == true && ChkBypass.IsChecked != true,
                 LimiterCeilingDb = -0.5f
             };
 
@@ -316,12 +318,12 @@ namespace CydeTec
                 WarmthGainDb = (float)SliderWarmth.Value,
                 MidGainDb = (float)SliderMid.Value,
                 TrebleGainDb = (float)SliderTreble.Value,
-                HighPass = ChkHighPass.IsChecked == true,
+                HighPass = ChkHighPass.IsChecked == true && ChkBypass.IsChecked != true,
                 HighPassFreq = CmbHpFreq.SelectedIndex == 1 ? 80f : 30f,
                 EqEnabled = ChkBypass.IsChecked != true,
-                AgcEnabled = ChkAgc.IsChecked == true,
+                AgcEnabled = ChkAgc.IsChecked == true && ChkBypass.IsChecked != true,
                 AgcDrive = (float)SliderAgcDrive.Value,
-                LimiterEnabled = ChkLimiter.IsChecked == true,
+                LimiterEnabled = ChkLimiter.IsChecked == true && ChkBypass.IsChecked != true,
                 LimiterCeilingDb = -0.5f
             };
 

@@ -132,8 +132,13 @@ namespace CydeTec
             }
             catch (OperationCanceledException)
             {
-                DialogResult = false;
-                Close();
+                // Cancel and the window's X close it before the download stops; a closed window
+                // cannot take a DialogResult.
+                if (IsVisible)
+                {
+                    DialogResult = false;
+                    Close();
+                }
             }
             catch (Exception ex)
             {
@@ -151,9 +156,10 @@ namespace CydeTec
 
         private void OnManualBrowserClick(object sender, RoutedEventArgs e)
         {
+            string url = "";
             try
             {
-                string url = _updateInfo.GetDownloadUrlForCurrentArch();
+                url = _updateInfo.GetDownloadUrlForCurrentArch();
                 if (string.IsNullOrWhiteSpace(url))
                 {
                     // With no URL for this architecture the general download page opens instead.
@@ -165,7 +171,11 @@ namespace CydeTec
                     UseShellExecute = true
                 });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"No se pudo abrir el navegador:\n{ex.Message}\n\nDescarga manual:\n{url}", "Error de Actualización",
+                                MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private void OnCancelClick(object sender, RoutedEventArgs e)

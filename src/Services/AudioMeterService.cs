@@ -554,11 +554,11 @@ namespace CydeTec.Services
             if (outMaxR >= _outCurrentPeakR) _outCurrentPeakR = outMaxR;
             else _outCurrentPeakR = Math.Max(0f, _outCurrentPeakR - _decayRate);
 
-            // Anything below 0.0001 (-80 dB) is reported as a -60 dB floor.
-            float dbInL = _inCurrentPeakL > 0.0001f ? (float)(20 * Math.Log10(_inCurrentPeakL)) : -60f;
-            float dbInR = _inCurrentPeakR > 0.0001f ? (float)(20 * Math.Log10(_inCurrentPeakR)) : -60f;
-            float dbOutL = _outCurrentPeakL > 0.0001f ? (float)(20 * Math.Log10(_outCurrentPeakL)) : -60f;
-            float dbOutR = _outCurrentPeakR > 0.0001f ? (float)(20 * Math.Log10(_outCurrentPeakR)) : -60f;
+            // Anything at or below 0.001 (-60 dB) is reported as the -60 dB floor.
+            float dbInL = _inCurrentPeakL > 0.001f ? (float)(20 * Math.Log10(_inCurrentPeakL)) : -60f;
+            float dbInR = _inCurrentPeakR > 0.001f ? (float)(20 * Math.Log10(_inCurrentPeakR)) : -60f;
+            float dbOutL = _outCurrentPeakL > 0.001f ? (float)(20 * Math.Log10(_outCurrentPeakL)) : -60f;
+            float dbOutR = _outCurrentPeakR > 0.001f ? (float)(20 * Math.Log10(_outCurrentPeakR)) : -60f;
 
             bool clipInL = dbInL >= -0.5f;
             bool clipInR = dbInR >= -0.5f;

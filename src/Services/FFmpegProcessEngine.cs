@@ -357,8 +357,9 @@ namespace CydeTec.Services
                 var connectTask = tcp.ConnectAsync(host, port);
                 
                 // Whichever finishes first decides the result. A connect still pending at the
-                // timeout is reported as a timeout, and its error, if any, is not observed here.
+                // timeout is reported as a timeout; one that failed first throws its own error.
                 var completedTask = await Task.WhenAny(connectTask, Task.Delay(timeoutMs, cts.Token));
+                if (completedTask == connectTask) await connectTask;
                 if (completedTask == connectTask && tcp.Connected)
                 {
                     sw.Stop();
@@ -548,6 +549,9 @@ namespace CydeTec.Services
                 catch (Exception ex)
                 {
                     OnLog?.Invoke("[Error Codificador] No se pudo arrancar FFmpeg: " + ex.Message, LogLevel.Error);
+                    // Socket and process are not published yet, so CleanupSession cannot release them.
+                    try { tcp.Close(); } catch { }
+                    proc.Dispose();
                     FailSession(session, "Error al iniciar el codificador: " + ex.Message);
                     return;
                 }

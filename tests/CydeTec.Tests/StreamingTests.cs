@@ -113,6 +113,40 @@ namespace CydeTec.Tests
         }
 
         [Fact]
+        public async Task EncoderThatCannotStartClosesTheServerConnection()
+        {
+            TestSupport.EnsureFFmpegLauncher();
+            string launcher = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
+            var mode = File.GetUnixFileMode(launcher);
+            File.SetUnixFileMode(launcher, mode & ~UnixFileMode.UserExecute);
+            try
+            {
+                var listener = TestSupport.StartListener(out int port);
+                var failed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+                using var engine = new FFmpegProcessEngine();
+                engine.OnLog += (message, level) => { if (level == LogLevel.Error) failed.TrySetResult(message); };
+
+                engine.StartStreaming(Settings(port), "", 44100, 2);
+                await AnswerProbeAsync(listener, "HTTP/1.0 200 OK\r\nServer: Icecast 2.4.4\r\n\r\n");
+                using var source = await listener.AcceptTcpClientAsync();
+                var net = source.GetStream();
+                TestSupport.ReadHead(net);
+                await net.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n"));
+                string error = await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                net.ReadTimeout = 5000;
+
+                Assert.StartsWith("[Error Codificador]", error);
+                Assert.Equal(0, net.Read(new byte[1], 0, 1));
+                Assert.False(engine.IsRunning);
+                listener.Stop();
+            }
+            finally
+            {
+                File.SetUnixFileMode(launcher, mode);
+            }
+        }
+
+        [Fact]
         public async Task ShoutcastV1GetsThePasswordOnTheNextPortThenIcyHeaders()
         {
             TestSupport.EnsureFFmpegLauncher();
