@@ -124,7 +124,9 @@ namespace CydeTec.Tests
                 var listener = TestSupport.StartListener(out int port);
                 var failed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
                 using var engine = new FFmpegProcessEngine();
+                var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 engine.OnLog += (message, level) => { if (level == LogLevel.Error) failed.TrySetResult(message); };
+                engine.OnStateChanged += state => { if (!state) stopped.TrySetResult(); };
 
                 engine.StartStreaming(Settings(port), "", 44100, 2);
                 await AnswerProbeAsync(listener, "HTTP/1.0 200 OK\r\nServer: Icecast 2.4.4\r\n\r\n");
@@ -137,6 +139,7 @@ namespace CydeTec.Tests
 
                 Assert.StartsWith("[Error Codificador]", error);
                 Assert.Equal(0, net.Read(new byte[1], 0, 1));
+                await stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));
                 Assert.False(engine.IsRunning);
                 listener.Stop();
             }
