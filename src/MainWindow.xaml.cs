@@ -119,7 +119,7 @@ namespace CydeTec
                 {
                     // Dispatch asincrónico al subproceso de la interfaz con prioridad de renderizado [Render]
                     Dispatcher.BeginInvoke(
-                        System.Windows.Threading.DispatcherPriority.Render,
+                        DispatcherPriority.Render,
                         new Action(() =>
                         {
                             UpdateDynamicVUMeters(
@@ -260,8 +260,8 @@ namespace CydeTec
             PeakHoldLineInL.Margin = new Thickness(0, 0, 0, Math.Max(0, _peakHoldInL - 2));
             PeakHoldLineInR.Margin = new Thickness(0, 0, 0, Math.Max(0, _peakHoldInR - 2));
 
-            TxtInDbL.Text = (inDbL >= 0) ? $"{inDbL:0.0} dB" : $"{inDbL:0.0} dB";
-            TxtInDbR.Text = (inDbR >= 0) ? $"{inDbR:0.0} dB" : $"{inDbR:0.0} dB";
+            TxtInDbL.Text = $"{inDbL:0.0} dB";
+            TxtInDbR.Text = $"{inDbR:0.0} dB";
 
             ClipLedInL.Background = inClipL ? _clipActiveBrush : _clipInactiveBrush;
             ClipLedInR.Background = inClipR ? _clipActiveBrush : _clipInactiveBrush;
@@ -299,8 +299,8 @@ namespace CydeTec
             PeakHoldLineOutL.Margin = new Thickness(0, 0, 0, Math.Max(0, _peakHoldOutL - 2));
             PeakHoldLineOutR.Margin = new Thickness(0, 0, 0, Math.Max(0, _peakHoldOutR - 2));
 
-            TxtOutDbL.Text = (outDbL >= 0) ? $"{outDbL:0.0} dB" : $"{outDbL:0.0} dB";
-            TxtOutDbR.Text = (outDbR >= 0) ? $"{outDbR:0.0} dB" : $"{outDbR:0.0} dB";
+            TxtOutDbL.Text = $"{outDbL:0.0} dB";
+            TxtOutDbR.Text = $"{outDbR:0.0} dB";
 
             ClipLedOutL.Background = outClipL ? _clipActiveBrush : _clipInactiveBrush;
             ClipLedOutR.Background = outClipR ? _clipActiveBrush : _clipInactiveBrush;
@@ -960,7 +960,7 @@ namespace CydeTec
             BtnTestConnection.IsEnabled = false;
             AppendLog($"Probando conexión de red a {host}:{port}...", LogLevel.Info);
 
-            var (ok, msg, latency) = await FFmpegProcessEngine.TestServerConnectionAsync(host, port, 3000);
+            var (ok, msg, _) = await FFmpegProcessEngine.TestServerConnectionAsync(host, port, 3000);
 
             BtnTestConnection.IsEnabled = true;
             if (ok)
@@ -1297,7 +1297,7 @@ namespace CydeTec
 
         private void InitializeMarquee()
         {
-            _marqueeTimer = new DispatcherTimer(System.Windows.Threading.DispatcherPriority.Render)
+            _marqueeTimer = new DispatcherTimer(DispatcherPriority.Render)
             {
                 Interval = TimeSpan.FromMilliseconds(25) // ~40 FPS (Ultra-fluido)
             };
