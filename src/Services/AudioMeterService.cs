@@ -357,7 +357,7 @@ namespace CydeTec.Services
                 int idx = _currentDeviceIndex;
                 OnAudioDeviceStatus?.Invoke($"La captura de la tarjeta #{idx} se detuvo ({e.Exception.Message}). Reiniciando...", false);
                 
-                System.Threading.Tasks.Task.Run(() =>
+                Task.Run(() =>
                 {
                     System.Threading.Thread.Sleep(150);
                     lock (_waveLock)
@@ -424,24 +424,21 @@ namespace CydeTec.Services
             float outMaxL = 0f;
             float outMaxR = 0f;
 
-            var buf = buffer;
-            var count = byteCount;
-            var raw_gain = InputGainDb;
-            var gain_lin = MathF.Pow(10f, raw_gain / 20f);
+            var gain_lin = MathF.Pow(10f, InputGainDb / 20f);
 
             var doHP = DspHighPass;
             var doEq = DspWarmth;
             var doAgc = DspAgc;
             var doLimiter = DspLimiter;
 
-            for (int i = 0; i < count; i += 4)
+            for (int i = 0; i < byteCount; i += 4)
             {
                 // Drops a trailing partial frame. Byte counts that are not a multiple of 4 leave
                 // those bytes untouched.
-                if (i + 3 >= count) break;
+                if (i + 3 >= byteCount) break;
 
-                short rawL = (short)(buf[i] | (buf[i + 1] << 8));
-                short rawR = (short)(buf[i + 2] | (buf[i + 3] << 8));
+                short rawL = (short)(buffer[i] | (buffer[i + 1] << 8));
+                short rawR = (short)(buffer[i + 2] | (buffer[i + 3] << 8));
 
                 float sampleL = rawL / 32768f;
                 float sampleR = rawR / 32768f;
@@ -529,10 +526,10 @@ namespace CydeTec.Services
                 short outL = (short)(pL * 32767f);
                 short outR = (short)(pR * 32767f);
 
-                buf[i] = (byte)(outL & 0xFF);
-                buf[i + 1] = (byte)((outL >> 8) & 0xFF);
-                buf[i + 2] = (byte)(outR & 0xFF);
-                buf[i + 3] = (byte)((outR >> 8) & 0xFF);
+                buffer[i] = (byte)(outL & 0xFF);
+                buffer[i + 1] = (byte)((outL >> 8) & 0xFF);
+                buffer[i + 2] = (byte)(outR & 0xFF);
+                buffer[i + 3] = (byte)((outR >> 8) & 0xFF);
 
                 float outSampleAbsL = MathF.Abs(pL);
                 float outSampleAbsR = MathF.Abs(pR);
@@ -570,7 +567,7 @@ namespace CydeTec.Services
             {
                 // Subscriber exceptions are swallowed so they cannot stop the capture callback.
                 // The buffer belongs to the capture and is reused, so subscribers must copy it.
-                OnAudioDataAvailable?.Invoke(buf, 0, count);
+                OnAudioDataAvailable?.Invoke(buffer, 0, byteCount);
             }
             catch { }
 
