@@ -377,7 +377,7 @@ namespace CydeTec
 
                 if (dlg.ShowDialog(this) == true)
                 {
-                    string json = CydeTec.Services.PresetManager.ExportPresetToJson(preset);
+                    string json = PresetManager.ExportPresetToJson(preset);
                     System.IO.File.WriteAllText(dlg.FileName, json);
                     MessageBox.Show($"¡Preset \"{preset.Name}\" exportado correctamente!\n\nUbicación:\n{dlg.FileName}", 
                         "Exportar Preset - Titan Audio Encoder", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -403,7 +403,7 @@ namespace CydeTec
                 if (dlg.ShowDialog(this) == true)
                 {
                     string content = System.IO.File.ReadAllText(dlg.FileName);
-                    var importedPreset = CydeTec.Services.PresetManager.Instance.ImportPreset(content, out string msg);
+                    var importedPreset = PresetManager.Instance.ImportPreset(content, out string msg);
                     // The list is reloaded to show and apply the imported preset; read or parse
                     // failures land in the catch below and leave the current list unchanged.
                     ReloadPresetList(importedPreset.Name);

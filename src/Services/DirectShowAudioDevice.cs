@@ -1,13 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Text.Json;
-using System.Windows.Threading;
-using NAudio.Wave;
-using Microsoft.Win32;
-using CydeTec.Services;
-
 namespace CydeTec.Services
 {
     /// <summary>

@@ -1047,7 +1047,7 @@ namespace CydeTec.Services
                 return ConnectShoutcastV1(host, port, s, out error);
             }
 
-            var (user, pass, explicitUser) = SplitCredentials(s.Password, "source");
+            var (user, pass, _) = SplitCredentials(s.Password, "source");
             var candidates = new List<string>();
             string mount = string.IsNullOrWhiteSpace(s.Mountpoint)
                 ? ""
