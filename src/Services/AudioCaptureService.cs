@@ -1,6 +1,4 @@
 using System;
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
 
 namespace CydeTec.Services
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Threading;
 using NAudio.Wave;
 
 namespace CydeTec.Services

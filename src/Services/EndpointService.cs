@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 
 using System.Text.Json;

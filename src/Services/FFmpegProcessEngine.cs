@@ -1,16 +1,10 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Timers;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Linq;
-using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
